@@ -1,0 +1,6 @@
+namespace System.SmProPub.Event
+{
+    public class ObjectEvent : EventArgs
+    {
+    }
+}
