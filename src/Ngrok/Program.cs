@@ -78,6 +78,7 @@ namespace SmProForword
                 if (read == "quit" || read == "exit")
                 {
                     Console.WriteLine("Goodbye 21");
+                    fileStreamout.Flush();
                     Environment.Exit(0);
                 }
             }
