@@ -50,9 +50,10 @@ namespace ConsoleG.Network.SmProForword
                 local = new TcpClient(forwordIPAdress, localPort);
                 ThreadLoaclBindConnent?.Invoke(this, new EventSmProForwordThreadBindConnent { PassbyPort = passbyPort, LocalEndPoint = local.Client.LocalEndPoint });
                 byte[] buffer = new byte[reTitleGet];
+                var pairs = new[] { (passby, local), (local, passby) };
                 for (bool idle = true; ; idle = true)
                 {
-                    foreach (var (from, to) in new[] { (passby, local), (local, passby) })
+                    foreach (var (from, to) in pairs)
                     {
                         if (!from.Client.Poll(0, SelectMode.SelectRead))
                             continue;
