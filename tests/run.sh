@@ -18,7 +18,7 @@ sleep 1
 check Exception 'grep -q "9181 : Exception" "$t/out"'
 check "Local Connent" '[ $(grep -c "9180 : Local Connent" "$t/out") = 2 ]'
 echo quit >&3 && sleep 2
-check Goodbye 'grep -q Goodbye "$t/out"'
+check Goodbye 'grep -q "Goodbye 21" "$t/out"'
 check ended '! kill -0 $app 2> /dev/null'
 check log 'grep -q "9180 : Local Connent" "$t"/*.log && grep -q "9181 : Exception" "$t"/*.log'
 [ $failed = 0 ] || cat "$t/out"
