@@ -1,4 +1,4 @@
-# Stand-in for the SmProForword relay server, which cannot be had: python3 stubs/server.py <port>
+# Stand-in for the SmProForword relay server: python3 stubs/server.py <port>
 import socket, sys, threading
 from contextlib import suppress
 

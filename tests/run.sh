@@ -1,9 +1,8 @@
 #!/usr/bin/env bash
-# End to end: relay stand-in, web server on 8080, the built program run as a user runs it
 cd "$(dirname "$0")/.." && t=$(mktemp -d) && passed=0 failed=0
 trap 'kill $(jobs -p) 2> /dev/null; rm -rf "$t"' EXIT
 check() { eval "$2" && passed=$((passed+1)) || { failed=$((failed+1)); echo "FAIL: $1"; }; }
-dotnet build src/Ngrok -o "$t/bin" -nologo -v q || exit 1
+dotnet build src/Ngrok -o "$t/bin" -v q || exit 1
 mkdir "$t/www" && head -c 99999 /dev/urandom > "$t/www/big" && echo hi > "$t/www/small"
 python3 stubs/server.py 7000 > /dev/null &
 python3 -m http.server 8080 -b 127.0.0.1 -d "$t/www" &> /dev/null &
@@ -21,6 +20,5 @@ echo quit >&3 && sleep 2
 check Goodbye 'grep -q "Goodbye 21" "$t/out"'
 check ended '! kill -0 $app 2> /dev/null'
 check log 'grep -q "9180 : Local Connent" "$t"/*.log && grep -q "9181 : Exception" "$t"/*.log'
-[ $failed = 0 ] || cat "$t/out"
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]

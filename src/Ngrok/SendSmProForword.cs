@@ -13,7 +13,7 @@ namespace ConsoleG.Network.SmProForword
     {
         NewConsoleNetSr netSr;
         StreamWriter control;
-        ConcurrentDictionary<int, ThreadStart> forwords = new ConcurrentDictionary<int, ThreadStart>();
+        ConcurrentDictionary<int, ThreadStart> forwords = new();
         public int SendListSleep { get; set; }
         public event EventHandler<ObjectEvent> ThreadExceptionCatch, ThreadLoaclBindConnent;
 
