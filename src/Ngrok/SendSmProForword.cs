@@ -30,8 +30,16 @@ namespace ConsoleG.Network.SmProForword
             StreamReader reader = new StreamReader(stream);
             new Thread(() =>
             {
-                for (string line; (line = reader.ReadLine()) != null;)
-                    new Thread(forwords[int.Parse(line)]).Start();
+                try
+                {
+                    for (string line; (line = reader.ReadLine()) != null;)
+                        new Thread(forwords[int.Parse(line)]).Start();
+                }
+                catch (Exception ex)
+                {
+                    ThreadExceptionCatch?.Invoke(this, new EventSmProForwordThreadException { Exception = ex });
+                }
+                reader.Close();
             }).Start();
         }
 
