@@ -74,7 +74,7 @@ namespace SmProForword
 
             while (true)
             {
-                string read = Console.ReadLine().ToLower();
+                string read = (Console.ReadLine() ?? "quit").ToLower();
                 if (read == "quit" || read == "exit")
                 {
                     Console.WriteLine("Goodbye 21");
