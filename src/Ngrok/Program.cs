@@ -21,9 +21,8 @@ namespace SmProForword
 
             NewConsoleNetSr newConsoleNetSr = new NewConsoleNetSr();
             Console.WriteLine("Connent Server... [" + hED.IPAdress + "] - " + hED.Port.ToString());
-            IPEndPoint ipBlind = new IPEndPoint(
+            newConsoleNetSr.IPBlind = new IPEndPoint(
                 IPAddress.Parse(hED.IPAdress), hED.Port);
-            newConsoleNetSr.IPBlind = ipBlind;
 
             SendSmProForword sendSmProForword = new SendSmProForword(newConsoleNetSr);
             sendSmProForword.SendListSleep = hED.SendSleep;
